@@ -22,7 +22,8 @@ namespace Launcher
         private readonly Form1 _form;
         private bool _isReady = false;
         private static readonly HttpClient _httpClient = new HttpClient();
-        private const string ManifestUrl = "https://api.nordvale.example/manifest.json";
+        private static readonly string ApiUrl = Environment.GetEnvironmentVariable("GAME_API_URL") ?? "https://api.nordvale.example";
+        private static readonly string ManifestUrl = ApiUrl + "/manifest.json";
 
         private CancellationTokenSource _updateCts;
         private bool _isProcessing = false;
@@ -106,13 +107,13 @@ namespace Launcher
         private string GetLauncherSettingsPath()
         {
             var appData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-            return Path.Combine(appData, "Nordvale Studio", "Launcher", "Settings", "launcher.dat");
+            return Path.Combine(appData, "Contoso Studio", "Launcher", "Settings", "launcher.dat");
         }
 
         private string GetMtaSettingsPath()
         {
             var appData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-            return Path.Combine(appData, "Nordvale Studio", "Launcher", "Settings", "mta", "main.dat");
+            return Path.Combine(appData, "Contoso Studio", "Launcher", "Settings", "mta", "main.dat");
         }
 
         private string GetSettingsPathForKey(string key)
@@ -313,7 +314,7 @@ namespace Launcher
         {
             try
             {
-                string root = Path.GetFullPath(basePath).TrimEnd('\\', '/') + "\\";
+                string root = Path.GetFullPath(basePath).TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
                 string target = Path.GetFullPath(fullPath);
                 return target.StartsWith(root, StringComparison.OrdinalIgnoreCase);
             }
@@ -389,7 +390,7 @@ namespace Launcher
                     using (var checkCts = CancellationTokenSource.CreateLinkedTokenSource(token))
                     {
                         checkCts.CancelAfter(1000);
-                        var checkRequest = new HttpRequestMessage(HttpMethod.Get, "https://api.nordvale.example/index.php");
+                        var checkRequest = new HttpRequestMessage(HttpMethod.Get, ApiUrl + "/index.php");
                         await _httpClient.SendAsync(checkRequest, checkCts.Token);
                     }
                 }
@@ -440,7 +441,7 @@ namespace Launcher
                             path = kvp.Key,
                             hash = kvp.Value,
                             size = 0,
-                            url = "https://api.nordvale.example/game/" + kvp.Key.Replace("\\", "/")
+                            url = ApiUrl + "/game/" + kvp.Key.Replace("\\", "/")
                         });
                     }
                 }
@@ -454,7 +455,7 @@ namespace Launcher
                 {
                     try
                     {
-                        var myModsRequest = new HttpRequestMessage(HttpMethod.Get, "https://api.nordvale.example/branches/ext/my");
+                        var myModsRequest = new HttpRequestMessage(HttpMethod.Get, ApiUrl + "/branches/ext/my");
                         myModsRequest.Headers.Add("Authorization", "Bearer " + _accessToken);
                         var myModsResponse = await _httpClient.SendAsync(myModsRequest, token);
 
@@ -478,7 +479,7 @@ namespace Launcher
                     activeMods.Remove(task.ModId);
                     try
                     {
-                        string modManifestUrl = $"https://api.nordvale.example/ext/manifests/{task.ModId}.json";
+                        string modManifestUrl = $"{ApiUrl}/ext/manifests/{task.ModId}.json";
                         using (var response = await _httpClient.GetAsync(modManifestUrl, token))
                         {
                             response.EnsureSuccessStatusCode();
@@ -515,7 +516,7 @@ namespace Launcher
                     if (token.IsCancellationRequested) token.ThrowIfCancellationRequested();
                     try
                     {
-                        string modManifestUrl = $"https://api.nordvale.example/ext/manifests/{modId}.json";
+                        string modManifestUrl = $"{ApiUrl}/ext/manifests/{modId}.json";
                         using (var response = await _httpClient.GetAsync(modManifestUrl, token))
                         {
                             response.EnsureSuccessStatusCode();

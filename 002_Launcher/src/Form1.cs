@@ -29,10 +29,11 @@ namespace Launcher
         public const int WM_SYSCOMMAND = 0x0112;
         public const int SC_MINIMIZE = 0xF020;
         public ChromiumWebBrowser browser;
+        private CefClient cefClient;
         private bool isExiting = false;
         private const int SC_RESTORE = 0xF120;
         private string LauncherVersion = "100001";
-        private string expectedPatcherHash = "178026f5db761ed8fcb507e771adb547";
+        private string expectedPatcherHash = BuiltPatcherHash;
 
         [DllImport("user32.dll")]
         public static extern bool ReleaseCapture();
@@ -512,7 +513,7 @@ namespace Launcher
             browser.KeyboardHandler = new CustomKeyboardHandler();
 
             browser.JavascriptObjectRepository.Settings.LegacyBindingEnabled = false;
-            browser.JavascriptObjectRepository.Register("cefClient", new CefClient(this), isAsync: true, options: null);
+            browser.JavascriptObjectRepository.Register("cefClient", cefClient = new CefClient(this), isAsync: true, options: null);
             browser.MenuHandler = new MyContextMenuHandler(this);
 
             browser.FrameLoadStart += (s, e) => { if (e.Frame.IsMain) InjectBridge(e.Frame); };
@@ -530,6 +531,7 @@ namespace Launcher
         }
         public void SetAuthenticatedUser(string uid, string token)
         {
+            cefClient.sendAccessToken(token);
         }
         private void InjectBridge(IFrame frame)
         {

@@ -18,6 +18,11 @@ namespace LauncherPatcher
 
     class Program
     {
+        static Program()
+        {
+            Costura.AssemblyLoader.Attach(true);
+        }
+
         [StructLayout(LayoutKind.Auto)]
         private struct InstanceLogData
         {
@@ -46,7 +51,7 @@ namespace LauncherPatcher
 
             string launcherDir = AppDomain.CurrentDomain.BaseDirectory;
 
-            string baseUrl = "https://api.launcher-updates.example";
+            string baseUrl = Environment.GetEnvironmentVariable("LAUNCHER_UPDATES_URL") ?? "https://api.launcher-updates.example";
             string versionUrl = baseUrl + "/builds/version_launcher.json";
 
             WriteCustomLog("HTTP", "SSL: OpenSSL/3.3.0 (Schannel)", ref instance);
