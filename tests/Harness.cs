@@ -22,6 +22,7 @@ namespace LauncherTests
         public static readonly string Bin = Path.Combine(Root, "bin");
         public readonly string Dir = Path.Combine(Path.GetTempPath(), "launcher-tests-" + Guid.NewGuid().ToString("N"));
         public readonly Dictionary<string, string> Env = new Dictionary<string, string>();
+        public readonly Dictionary<string, Proc> Servers = new Dictionary<string, Proc>();
         private readonly List<Process> processes = new List<Process>();
 
         public Harness()
@@ -72,8 +73,10 @@ namespace LauncherTests
             probe.Start();
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
-            Start(Path.Combine(Bin, "stubs", "StubServer.exe"), port + " " + mode + " " + string.Join(" ", args.Select(a => "\"" + a + "\""))).WaitFor("Serving");
-            return "http://127.0.0.1:" + port;
+            string url = "http://127.0.0.1:" + port;
+            Servers[url] = Start(Path.Combine(Bin, "stubs", "StubServer.exe"), port + " " + mode + " " + string.Join(" ", args.Select(a => "\"" + a + "\"")));
+            Servers[url].WaitFor("Serving");
+            return url;
         }
 
         public static string MD5Of(string path)
@@ -123,10 +126,12 @@ namespace LauncherTests
 
         public IEnumerable<string> Lines { get { return lines.ToArray(); } }
 
-        public string WaitFor(string text, int seconds = 20)
+        public int Mark { get { return Lines.Count(); } }
+
+        public string WaitFor(string text, int from = 0, int seconds = 30)
         {
             string found = null;
-            Harness.Eventually(() => (found = Lines.FirstOrDefault(l => l.Contains(text))) != null, "'" + text + "' in:\n" + string.Join("\n", Lines.Select(l => l.Length > 200 ? l.Substring(0, 200) : l)), seconds);
+            Harness.Eventually(() => (found = Lines.Skip(from).FirstOrDefault(l => l.Contains(text))) != null, "'" + text + "' in:\n" + string.Join("\n", Lines.Select(l => l.Length > 200 ? l.Substring(0, 200) : l)), seconds);
             return found;
         }
 
@@ -139,11 +144,9 @@ namespace LauncherTests
         // Types a line on the page (the CefSharp stand-in's standard input) and waits for the call's answer.
         public string Page(string line)
         {
-            int before = Lines.Count();
+            int before = Mark;
             Process.StandardInput.WriteLine(line);
-            string method = line.Split(' ')[0];
-            string answer = null;
-            Harness.Eventually(() => (answer = Lines.Skip(before).FirstOrDefault(l => l.StartsWith("[page] " + method))) != null, "the answer to " + line);
+            string answer = WaitFor("[page] " + line.Split(' ')[0], before);
             return answer.Substring(answer.IndexOf("-> ") + 3);
         }
     }

@@ -118,7 +118,7 @@ namespace Launcher
 
         private string GetSettingsPathForKey(string key)
         {
-            if (key == "settings:language" || key == "auth:connect" || key == "legacy:settings" || key == "window:can-move")
+            if (key == "settings:language" || key == "auth:connect" || key == "legacy:settings" || key == "window:can-move" || key == "branch:key")
             {
                 return GetLauncherSettingsPath();
             }
