@@ -15,20 +15,36 @@ namespace LauncherTests
         // files (the game client stand-in among them) and mod 42 for the user u1.
         static Proc Launcher(Harness h, string launcherFolder = null)
         {
-            string game = h.Folder("server-game", "gta.dat", "models/hud.txd");
-            File.Copy(Path.Combine(Harness.Bin, "stubs", "Multi Theft Auto.exe"), Path.Combine(game, "Multi Theft Auto.exe"));
-            h.Folder("mods", "42/mod.txd");
-            File.WriteAllText(Path.Combine(h.Dir, "my.json"), "{\"u1\": [\"42\"]}");
-            if (!h.Env.ContainsKey("LAUNCHER_UPDATES_URL")) h.Env["LAUNCHER_UPDATES_URL"] = h.Serve("updates", Harness.Bin, "100001");
-            h.Env["GAME_API_URL"] = h.Serve("game", game, Path.Combine(h.Dir, "mods"), Path.Combine(h.Dir, "my.json"));
+            if (!h.Env.ContainsKey("GAME_API_URL"))
+            {
+                string game = h.Folder("server-game", "gta.dat", "models/hud.txd");
+                File.Copy(Path.Combine(Harness.Bin, "stubs", "Multi Theft Auto.exe"), Path.Combine(game, "Multi Theft Auto.exe"));
+                h.Folder("mods", "42/mod.txd");
+                File.WriteAllText(Path.Combine(h.Dir, "my.json"), "{\"u1\": [\"42\"]}");
+                if (!h.Env.ContainsKey("LAUNCHER_UPDATES_URL")) h.Env["LAUNCHER_UPDATES_URL"] = h.Serve("updates", Harness.Bin, "100001");
+                h.Env["GAME_API_URL"] = h.Serve("game", game, Path.Combine(h.Dir, "mods"), Path.Combine(h.Dir, "my.json"));
+            }
             return h.Start(Path.Combine(launcherFolder ?? Harness.Bin, "Launcher.exe"), "");
         }
 
         static Proc Ready(Harness h)
         {
-            Proc launcher = Launcher(h);
-            launcher.WaitFor("[js] (async function()");
-            return launcher;
+            // Mono now and then hangs in the patcher's exit, after its work is done (seen about once in twenty runs):
+            // such a start is ended and made again.
+            for (int attempt = 1; ; attempt++)
+            {
+                Proc launcher = Launcher(h);
+                try
+                {
+                    launcher.WaitFor("[js] (async function()", 0, 15);
+                    return launcher;
+                }
+                catch (Xunit.Sdk.XunitException) when (attempt < 3)
+                {
+                    System.Diagnostics.Process.Start("pkill", "-f " + Path.Combine(Harness.Bin, "LauncherPatcher.exe")).WaitForExit();
+                    launcher.Process.Kill();
+                }
+            }
         }
 
         static JObject Settings(Proc launcher) { return JObject.Parse(launcher.Page("requestInfo")); }

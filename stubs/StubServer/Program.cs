@@ -44,6 +44,8 @@ namespace StubServer
         static void Serve(HttpListenerContext ctx, Func<HttpListenerContext, string, Stream> route)
         {
             string path = Uri.UnescapeDataString(ctx.Request.Url.AbsolutePath).TrimStart('/');
+            // Each answer closes its connection: a client under Mono can hang at exit on a kept-alive one.
+            ctx.Response.KeepAlive = false;
             try
             {
                 using (Stream body = route(ctx, path))
