@@ -26,8 +26,10 @@ namespace LauncherTests
         {
             using (var h = new Harness())
             {
-                string server = h.Folder("server", "a.txt", "sub/b.txt");
-                string app = h.Folder("app");
+                // An update that replaces a few hundred files: their old copies outgrow a command line.
+                string[] many = Enumerable.Range(1, 250).Select(i => "many/" + i + ".txt").ToArray();
+                string server = h.Folder("server", many.Concat(new[] { "a.txt", "sub/b.txt" }).ToArray());
+                string app = h.Folder("app", many);
                 File.WriteAllText(Path.Combine(app, "a.txt"), "older");
                 string exe = Patcher(h, app);
                 File.Copy(exe, Path.Combine(server, "LauncherPatcher.exe"));
@@ -43,7 +45,8 @@ namespace LauncherTests
                 Assert.Contains("::CHECK] Push to check. File: ", log);
                 Assert.Contains("::CHECK] Finish Download. Status: 0; File: " + Path.Combine(app, "a.txt"), log);
                 Assert.DoesNotContain("Start Download. File: " + exe, log);
-                Harness.Eventually(() => !File.Exists(Path.Combine(app, "a.txt.old")), "powershell to delete a.txt.old");
+                Harness.Eventually(() => !File.Exists(Path.Combine(app, "a.txt.old")) && Directory.GetFiles(Path.Combine(app, "many"), "*.old").Length == 0, "powershell to delete the old copies");
+                Assert.Equal("server many/250.txt", File.ReadAllText(Path.Combine(app, "many", "250.txt")));
             }
         }
 

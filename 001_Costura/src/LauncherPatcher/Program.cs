@@ -154,11 +154,12 @@ namespace LauncherPatcher
                     psCmd += $"$p='{safePath}'; for($i=0; $i -lt 60 -and (Test-Path -LiteralPath $p); $i++) {{ Remove-Item -LiteralPath $p -Force -ErrorAction SilentlyContinue; if(Test-Path -LiteralPath $p) {{ Start-Sleep -Seconds 1 }} }}; ";
                 }
 
-                string encodedCmd = Convert.ToBase64String(Encoding.Unicode.GetBytes(psCmd));
+                string scriptPath = Path.Combine(Path.GetTempPath(), "LauncherPatcher-" + Guid.NewGuid().ToString("N") + ".ps1");
+                File.WriteAllText(scriptPath, psCmd + "Remove-Item -LiteralPath $PSCommandPath -Force", new UTF8Encoding(true));
 
                 ProcessStartInfo psi = new ProcessStartInfo();
                 psi.FileName = "powershell.exe";
-                psi.Arguments = "-NoProfile -NonInteractive -ExecutionPolicy Bypass -WindowStyle Hidden -EncodedCommand " + encodedCmd;
+                psi.Arguments = "-NoProfile -NonInteractive -ExecutionPolicy Bypass -WindowStyle Hidden -File \"" + scriptPath + "\"";
                 psi.CreateNoWindow = true;
                 psi.WindowStyle = ProcessWindowStyle.Hidden;
                 psi.UseShellExecute = false;
