@@ -30,6 +30,7 @@ namespace LauncherTests
             Directory.CreateDirectory(Dir);
             Env["XDG_DATA_HOME"] = Path.Combine(Dir, "home");
             Env["MONO_IOMAP"] = "all";
+            Env["LAUNCHER_JWT_SECRET"] = "test secret";
             Env["PATH"] = Path.Combine(Root, "stubs", "bin") + ":" + Environment.GetEnvironmentVariable("HOME") + "/.dotnet/tools:" + Environment.GetEnvironmentVariable("PATH");
         }
 
@@ -85,7 +86,7 @@ namespace LauncherTests
         }
 
         // A bearer token as the launcher's TokenResourceRequestHandler checks it.
-        public static string Token(string uid, long exp, string secret = "YOUR_JWT_SECRET", string iss = "prv-ms-auth")
+        public static string Token(string uid, long exp, string secret = "test secret", string iss = "prv-ms-auth")
         {
             Func<byte[], string> b64 = b => Convert.ToBase64String(b).TrimEnd('=').Replace('+', '-').Replace('/', '_');
             string body = b64(Encoding.UTF8.GetBytes("{\"alg\":\"HS512\"}")) + "." + b64(Encoding.UTF8.GetBytes("{\"uid\":\"" + uid + "\",\"iss\":\"" + iss + "\",\"exp\":" + exp + "}"));

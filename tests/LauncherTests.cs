@@ -27,13 +27,13 @@ namespace LauncherTests
             return h.Start(Path.Combine(launcherFolder ?? Harness.Bin, "Launcher.exe"), "");
         }
 
-        static Proc Ready(Harness h)
+        static Proc Ready(Harness h, string launcherFolder = null)
         {
             // Mono now and then hangs in the patcher's exit, after its work is done (seen about once in twenty runs):
             // such a start is ended and made again.
             for (int attempt = 1; ; attempt++)
             {
-                Proc launcher = Launcher(h);
+                Proc launcher = Launcher(h, launcherFolder);
                 try
                 {
                     launcher.WaitFor("[js] (async function()", 0, 15);
@@ -41,7 +41,7 @@ namespace LauncherTests
                 }
                 catch (Xunit.Sdk.XunitException) when (attempt < 3)
                 {
-                    System.Diagnostics.Process.Start("pkill", "-f " + Path.Combine(Harness.Bin, "LauncherPatcher.exe")).WaitForExit();
+                    System.Diagnostics.Process.Start("pkill", "-f " + Path.Combine(launcherFolder ?? Harness.Bin, "LauncherPatcher.exe")).WaitForExit();
                     launcher.Process.Kill();
                 }
             }
@@ -64,6 +64,16 @@ namespace LauncherTests
 
                 launcher.Process.StandardInput.WriteLine("exit");
                 Assert.Equal(0, launcher.Exit());
+
+                // Installed where its user may not write (the page's pack made immutable, as the tests run as root).
+                string copy = h.Folder("launcher");
+                foreach (string file in Directory.GetFiles(Harness.Bin)) File.Copy(file, Path.Combine(copy, Path.GetFileName(file)));
+                string pak = Path.Combine(h.Folder("launcher/UX"), "launcher.pak");
+                File.Copy(Path.Combine(Harness.Bin, "UX", "launcher.pak"), pak);
+                h.Env["LAUNCHER_UPDATES_URL"] = h.Serve("updates", copy, "100001");
+                System.Diagnostics.Process.Start("chattr", "+i " + pak).WaitForExit();
+                try { Ready(h, copy).WaitFor("[cef] loaded https://launcher-ui.example/index.html text/html"); }
+                finally { System.Diagnostics.Process.Start("chattr", "-i " + pak).WaitForExit(); }
             }
         }
 
@@ -123,7 +133,7 @@ namespace LauncherTests
                 launcher.WaitFor("[cef] drag refused");
 
                 long later = DateTimeOffset.UtcNow.ToUnixTimeSeconds() + 3600;
-                foreach (string bad in new[] { Harness.Token("u1", later - 7200), Harness.Token("u1", later, "another secret"), Harness.Token("u1", later, iss: "someone"), "a.b" })
+                foreach (string bad in new[] { Harness.Token("u1", later - 7200), Harness.Token("u1", later, "YOUR_JWT_SECRET"), Harness.Token("u1", later, iss: "someone"), "a.b" })
                 {
                     int mark = launcher.Mark;
                     launcher.Process.StandardInput.WriteLine("request https://launcher-ui.example/x Authorization: Bearer " + bad);
@@ -231,8 +241,11 @@ namespace LauncherTests
                 }
 
                 int before = launcher.Mark;
+                // A link opens a web address alone, never a program of this machine.
+                launcher.Page("openLink " + Path.Combine(Harness.Root, "stubs", "bin", "explorer.exe"));
                 launcher.Page("openGameFolder");
                 launcher.WaitFor("explorer.exe: open " + game, before);
+                Assert.Single(launcher.Lines.Skip(before), l => l.StartsWith("explorer.exe: open"));
             }
         }
 

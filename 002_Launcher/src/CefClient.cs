@@ -88,7 +88,7 @@ namespace Launcher
 
         public void addWorkshopTask(string action, string modId)
         {
-            _workshopTasks.Add(new WorkshopTask { Action = action, ModId = modId });
+            lock (_workshopTasks) _workshopTasks.Add(new WorkshopTask { Action = action, ModId = modId });
         }
 
         public void gameStop()
@@ -473,7 +473,9 @@ namespace Launcher
                     catch { }
                 }
 
-                foreach (var task in _workshopTasks.Where(t => t.Action == "UNINSTALL").ToList())
+                List<WorkshopTask> queued;
+                lock (_workshopTasks) queued = _workshopTasks.ToList();
+                foreach (var task in queued.Where(t => t.Action == "UNINSTALL"))
                 {
                     if (token.IsCancellationRequested) token.ThrowIfCancellationRequested();
                     activeMods.Remove(task.ModId);
@@ -505,11 +507,11 @@ namespace Launcher
                     catch { }
                 }
 
-                foreach (var task in _workshopTasks.Where(t => t.Action == "INSTALL").ToList())
+                foreach (var task in queued.Where(t => t.Action == "INSTALL"))
                 {
                     if (!activeMods.Contains(task.ModId)) activeMods.Add(task.ModId);
                 }
-                _workshopTasks.Clear();
+                lock (_workshopTasks) _workshopTasks.RemoveAll(queued.Contains);
 
                 foreach (var modId in activeMods)
                 {
@@ -800,6 +802,7 @@ namespace Launcher
         public void openLink(string url)
         {
             if (string.IsNullOrEmpty(url)) return;
+            if (!Uri.TryCreate(url, UriKind.Absolute, out Uri link) || (link.Scheme != Uri.UriSchemeHttp && link.Scheme != Uri.UriSchemeHttps)) return;
             try
             {
                 System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo

@@ -93,7 +93,7 @@ namespace Launcher
                     using (Aes aes = Aes.Create())
                     {
                         aes.Key = Key; aes.IV = IV;
-                        using (FileStream fs = new FileStream(pakPath, FileMode.Open))
+                        using (FileStream fs = new FileStream(pakPath, FileMode.Open, FileAccess.Read))
                         using (ICryptoTransform d = aes.CreateDecryptor())
                         using (CryptoStream cs = new CryptoStream(fs, d, CryptoStreamMode.Read))
                         using (MemoryStream ms = new MemoryStream())
@@ -427,6 +427,7 @@ namespace Launcher
             _isAnimating = true;
             int finalW = 1265, finalH = 727;
             double startScale = 0.94;
+            this.MinimumSize = Size.Empty;
             this.Width = (int)(finalW * startScale);
             this.Height = (int)(finalH * startScale);
             this.Opacity = 0;
@@ -452,6 +453,7 @@ namespace Launcher
             }
 
             this.Size = new Size(finalW, finalH);
+            this.MinimumSize = this.Size;
             this.Opacity = 1;
             this.CenterToScreen();
             ApplyRoundedCorners();

@@ -3,7 +3,8 @@
  * OnBeforeResourceLoad takes the token from the Authorization header and passes it to ValidateJwt,
  * which checks an HMAC-SHA512 signature, the exp and iss claims, and returns the uid claim; the
  * Base64Url helpers convert between token text and bytes. A passing token goes to the form, a
- * failing one has its header blanked, and the request always continues.
+ * failing one has its header blanked, and the request always continues. The HMAC key is the
+ * LAUNCHER_JWT_SECRET setting; while it is unset, no token passes.
  */
 using CefSharp;
 using CefSharp.Handler;
@@ -27,7 +28,7 @@ namespace Launcher
             _form = form;
         }
 
-        private static readonly string Secret = "YOUR_JWT_SECRET";
+        private static readonly string Secret = Environment.GetEnvironmentVariable("LAUNCHER_JWT_SECRET");
 
         protected override CefReturnValue OnBeforeResourceLoad(IWebBrowser chromiumWebBrowser, IBrowser browser, IFrame frame, IRequest request, IRequestCallback callback)
 
