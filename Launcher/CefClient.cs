@@ -959,7 +959,7 @@ namespace Launcher
                 _form.Invoke((Action)(() =>
                 {
                     Form1.ReleaseCapture();
-                    Form1.SendMessage(_form.Handle, 0xA1, 0x2, 0);
+                    Form1.SendMessage(_form.Handle, Form1.WM_NCLBUTTONDOWN, Form1.HT_CAPTION, 0);
                 }));
             }
             catch { }
