@@ -6,7 +6,6 @@ using System.Net.Http;
 using System.Threading.Tasks;
 using System.Collections.Generic;
 using System.Security.Cryptography;
-using System.Runtime.InteropServices;
 using Newtonsoft.Json;
 
 namespace LauncherPatcher
@@ -23,8 +22,7 @@ namespace LauncherPatcher
             Costura.AssemblyLoader.Attach(true);
         }
 
-        [StructLayout(LayoutKind.Auto)]
-        private struct InstanceLogData
+        private struct PatcherLog
         {
             public string patcherLog;
             public string exePath;
@@ -45,17 +43,17 @@ namespace LauncherPatcher
             if (!Directory.Exists(todayFolder))
                 Directory.CreateDirectory(todayFolder);
 
-            InstanceLogData instance;
-            instance.patcherLog = Path.Combine(todayFolder, "patcher_log.txt");
-            instance.exePath = Process.GetCurrentProcess().MainModule.FileName;
+            PatcherLog log;
+            log.patcherLog = Path.Combine(todayFolder, "patcher_log.txt");
+            log.exePath = Process.GetCurrentProcess().MainModule.FileName;
 
             string launcherDir = AppDomain.CurrentDomain.BaseDirectory;
 
             string baseUrl = Environment.GetEnvironmentVariable("LAUNCHER_UPDATES_URL") ?? "https://api.launcher-updates.example";
             string versionUrl = baseUrl + "/builds/version_launcher.json";
 
-            WriteCustomLog("HTTP", "SSL: OpenSSL/3.3.0 (Schannel)", ref instance);
-            WriteCustomLog("INIT", "Storage. Host: server1", ref instance);
+            WriteCustomLog("HTTP", "SSL: OpenSSL/3.3.0 (Schannel)", ref log);
+            WriteCustomLog("INIT", "Storage. Host: server1", ref log);
 
             bool launcherUpdated = false;
             string launcherExePath = Path.Combine(launcherDir, "Launcher.exe");
@@ -82,7 +80,7 @@ namespace LauncherPatcher
                     string targetBranch = "main" + currentVersion;
                     string manifestUrl = baseUrl + "/builds/" + targetBranch + "/index.json";
 
-                    WriteCustomLog("INIT", "Branch. Key: " + targetBranch + "; Data: index.json", ref instance);
+                    WriteCustomLog("INIT", "Branch. Key: " + targetBranch + "; Data: index.json", ref log);
 
                     HttpResponseMessage responseManifest = await client.GetAsync(manifestUrl);
                     if (!responseManifest.IsSuccessStatusCode) return 1;
@@ -100,19 +98,19 @@ namespace LauncherPatcher
 
                         if (!IsInsideFolder(launcherDir, localPath))
                         {
-                            WriteCustomLog("CHECK", "Skip entry outside launcher folder. File: " + fileEntry.Key, ref instance);
+                            WriteCustomLog("CHECK", "Skip entry outside launcher folder. File: " + fileEntry.Key, ref log);
                             continue;
                         }
 
                         string urlRelPath = fileEntry.Key.Replace("\\", "/");
                         string downloadUrl = baseUrl + "/builds/" + targetBranch + "/" + urlRelPath;
 
-                        WriteCustomLog("CHECK", "Push to check. File: " + localPath + "; Hash: " + serverHash, ref instance);
+                        WriteCustomLog("CHECK", "Push to check. File: " + localPath + "; Hash: " + serverHash, ref log);
 
                         string localHash = GetMD5(localPath);
                         if (localHash != serverHash)
                         {
-                            WriteCustomLog("CHECK", "[PATCHER]: Start Download. File: " + localPath, ref instance);
+                            WriteCustomLog("CHECK", "[PATCHER]: Start Download. File: " + localPath, ref log);
 
                             HttpResponseMessage fileResponse = await client.GetAsync(downloadUrl, HttpCompletionOption.ResponseHeadersRead);
                             if (!fileResponse.IsSuccessStatusCode) return 1;
@@ -131,13 +129,13 @@ namespace LauncherPatcher
 
                             File.WriteAllBytes(localPath, fileData);
                             if (localPath.Equals(launcherExePath, StringComparison.OrdinalIgnoreCase)) launcherUpdated = true;
-                            WriteCustomLog("CHECK", "Finish Download. Status: 0; File: " + localPath, ref instance);
+                            WriteCustomLog("CHECK", "Finish Download. Status: 0; File: " + localPath, ref log);
                         }
                     }
                 }
                 catch (Exception ex)
                 {
-                    WriteCustomLog("ERROR", ex.Message, ref instance);
+                    WriteCustomLog("ERROR", ex.Message, ref log);
                     return 1;
                 }
             }
@@ -178,10 +176,10 @@ namespace LauncherPatcher
             return launcherUpdated ? 2 : 0;
         }
 
-        private static void WriteCustomLog(string tag, string msg, ref InstanceLogData instance)
+        private static void WriteCustomLog(string tag, string msg, ref PatcherLog log)
         {
-            string line = string.Format("{0:HH:mm:ss} - [{1}::{2}] {3}\r\n", DateTime.Now, instance.exePath, tag, msg);
-            File.AppendAllText(instance.patcherLog, line);
+            string line = string.Format("{0:HH:mm:ss} - [{1}::{2}] {3}\r\n", DateTime.Now, log.exePath, tag, msg);
+            File.AppendAllText(log.patcherLog, line);
         }
 
         private static bool IsInsideFolder(string baseDir, string path)
