@@ -155,8 +155,7 @@ namespace Launcher
 
             InitializeLauncherData();
 
-            Color darkBgColor = Color.FromArgb(20, 22, 26);
-            BackColor = darkBgColor;
+            BackColor = Color.FromArgb(20, 22, 26);
 
             BackgroundImageLayout = ImageLayout.None;
 
